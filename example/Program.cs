@@ -4,6 +4,8 @@ using System.IO;
 using System.Runtime.Serialization;
 using System.Text;
 using ChallengeResponseTool.DsmService;
+using MIDENIA.Common.Libraries.ChallengeResponse;
+using MIDENIA.Common.Libraries.ChallengeResponse.Shared.Models;
 using MIDENIA.Utilities;
 
 if (args.Length < 2)
@@ -15,9 +17,27 @@ if (args.Length < 2)
 Trace.Listeners.Add(new ConsoleTraceListener());
 MemoryLeakTracer.TraceStart("Example", typeof(Program));
 
+var handler = new ChallengeResponseHandler(args[0]);
+var levels = new (string Name, Func<string, string, string> Get, Func<string, string, string, bool> Check)[]
+{
+    ("Factory", handler.GetFactoryResponseCode, handler.CheckFactoryResponse),
+    ("Service", handler.GetServiceResponseCode, handler.CheckServiceResponse),
+    ("Development", handler.GetDevelopmentResponseCode, handler.CheckDevelopmentResponse),
+    ("SelfService", handler.GetSelfServiceResponseCode, handler.CheckSelfServiceResponse),
+};
+
 foreach (var serialNumber in args[1..])
 {
     MemoryLeakTracer.TraceStart(serialNumber, typeof(Program));
+    var challenge = new FactoryChallenge { Code = handler.GenerateChallengeCode(8), SerialNumber = serialNumber };
+    var response = new FactoryResponse { Code = handler.GetFactoryResponseCode(challenge.Code, challenge.SerialNumber), SerialNumber = serialNumber };
+    Console.WriteLine($"{challenge.SerialNumber}: challenge {challenge.Code}");
+    foreach (var level in levels)
+    {
+        var code = level.Get(challenge.Code, challenge.SerialNumber);
+        Console.WriteLine($"  {level.Name,-12} {code} {level.Check(challenge.Code, challenge.SerialNumber, code)}");
+    }
+    Console.WriteLine($"  Factory response {response.Code} checked as Service: {handler.CheckServiceResponse(challenge.Code, response.SerialNumber, response.Code)}");
     MemoryLeakTracer.TraceEnd(serialNumber, typeof(Program));
 }
 
