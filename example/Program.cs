@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Text;
+using System.Threading;
 using ChallengeResponseTool.DsmService;
 using MIDENIA.Common.Libraries.ChallengeResponse;
 using MIDENIA.Common.Libraries.ChallengeResponse.Shared.Models;
@@ -15,6 +16,8 @@ if (args.Length < 2)
 }
 
 Trace.Listeners.Add(new ConsoleTraceListener());
+var memorySampling = new CancellationTokenSource();
+MemoryLeakTracer.RegisterCancellationToken(memorySampling);
 MemoryLeakTracer.TraceStart("Example", typeof(Program));
 
 var handler = new ChallengeResponseHandler(args[0]);
@@ -30,6 +33,7 @@ foreach (var serialNumber in args[1..])
 {
     MemoryLeakTracer.TraceStart(serialNumber, typeof(Program));
     var challenge = new FactoryChallenge { Code = handler.GenerateChallengeCode(8), SerialNumber = serialNumber };
+    MemoryLeakTracer.TraceConstruction(challenge);
     var response = new FactoryResponse { Code = handler.GetFactoryResponseCode(challenge.Code, challenge.SerialNumber), SerialNumber = serialNumber };
     Console.WriteLine($"{challenge.SerialNumber}: challenge {challenge.Code}");
     foreach (var level in levels)
@@ -46,4 +50,7 @@ new DataContractSerializer(typeof(ServiceTools)).WriteObject(stream, ServiceTool
 Console.WriteLine(Encoding.UTF8.GetString(stream.ToArray()));
 
 MemoryLeakTracer.TraceEnd("Example", typeof(Program));
+MemoryLeakTracer.ReportLeaks();
+Console.WriteLine($"Average memory sampled: {MemoryLeakTracer.CurrentMem} bytes");
+memorySampling.Cancel();
 return 0;

@@ -110,5 +110,60 @@ namespace MIDENIA.Tests
             Assert.True(ran);
             Assert.True(elapsed >= TimeSpan.FromMilliseconds(15));
         }
+
+        [Fact]
+        public void TracedObjectsAreCountedPerTypeUntilDestroyed()
+        {
+            MemoryLeakTracer.ClearLeaks();
+            object first = new Version(1, 0), second = new Version(2, 0);
+            MemoryLeakTracer.TraceConstruction(first);
+            MemoryLeakTracer.TraceConstruction(second);
+            Assert.Equal(new[] { "Version=2" }, MemoryLeakTracer.GetLeakedObjects());
+            Assert.Equal(2, MemoryLeakTracer.GetLeakedObjectCount());
+
+            MemoryLeakTracer.TraceDestruction(first);
+            MemoryLeakTracer.TraceDestruction(second);
+            MemoryLeakTracer.TraceDestruction(new Uri("http://localhost/"));
+            Assert.Empty(MemoryLeakTracer.GetLeakedObjects());
+
+            MemoryLeakTracer.TraceConstruction(new List<int>());
+            MemoryLeakTracer.TraceConstruction(new Dictionary<string, int>());
+            MemoryLeakTracer.TraceConstruction(Tuple.Create(1, 2, 3));
+            Assert.Equal(new[] { "Dictionary<String,Int32>", "List<Int32>", "Tuple<Int32,Int32,Int32>" }, MemoryLeakTracer.GetLeakedObjectTypes().OrderBy(t => t));
+            lines.Clear();
+            MemoryLeakTracer.ReportLeaks();
+            Assert.Equal(new[] { "!!!\t3", "!!!\tDictionary<String,Int32>=1", "!!!\tList<Int32>=1", "!!!\tTuple<Int32,Int32,Int32>=1" }, lines.OrderBy(l => l, StringComparer.Ordinal));
+
+            MemoryLeakTracer.ClearLeaks();
+            Assert.Empty(MemoryLeakTracer.GetLeakedObjectTypes());
+        }
+
+        [Fact]
+        public void BenchmarkFunctionWritesItsMessageOnlyWhileThePerformanceLogIsEnabled()
+        {
+            MemoryLeakTracer.EnablePerformanceLog();
+            MemoryLeakTracer.BenchmarkFunction(() => { }, "logged");
+            MemoryLeakTracer.EnablePerformanceLog(false);
+            MemoryLeakTracer.BenchmarkFunction(() => { }, "quiet");
+
+            Assert.Matches(@"^PPP\t\d+\tlogged$", Assert.Single(lines));
+        }
+
+        [Fact]
+        public void CurrentMemIsSampledAfterACancellationTokenIsRegistered()
+        {
+            using (var token = new CancellationTokenSource())
+            {
+                MemoryLeakTracer.RegisterCancellationToken(token);
+                var waited = Stopwatch.StartNew();
+                while (MemoryLeakTracer.CurrentMem == null && waited.Elapsed < TimeSpan.FromSeconds(5))
+                {
+                    Thread.Sleep(50);
+                }
+
+                Assert.True(MemoryLeakTracer.CurrentMem > 0);
+                token.Cancel();
+            }
+        }
     }
 }

@@ -46,17 +46,33 @@ namespace MIDENIA.Utilities
 		{
 			get
 			{
-				// Returns null rather than an average of an empty list.
-				if (MemList.Count == 0)
-					return null;
+				lock (LockObject)
+				{
+					// Returns null rather than an average of an empty list.
+					if (MemList.Count == 0)
+						return null;
 
-				return MemList.Average();
+					return MemList.Average();
+				}
 			}
 		}
 
 		public static void RegisterCancellationToken(CancellationTokenSource token)
 		{
 			threadCancellationToken = token;
+
+			// Samples the memory about once a second until the token is cancelled.
+			new Thread(() =>
+			{
+				do
+				{
+					lock (LockObject)
+					{
+						MemList.Add(GC.GetTotalMemory(false));
+					}
+				}
+				while (!token.Token.WaitHandle.WaitOne(1000));
+			}) { IsBackground = true }.Start();
 		}
 
 		/// <summary>
@@ -101,6 +117,7 @@ namespace MIDENIA.Utilities
 
 		public static void TraceConstruction(object obj, object data = null)
 		{
+			AddTraceAsync(obj.GetType());
 		}
 
 		public static void LogStackTrace(string msg = null)
@@ -111,6 +128,7 @@ namespace MIDENIA.Utilities
 
 		public static void TraceDestruction(object obj, object data = null)
 		{
+			RemoveTraceAsync(obj.GetType(), obj.GetHashCode());
 		}
 
 		public static IEnumerable<string> GetLeakedObjectTypes()
@@ -196,6 +214,11 @@ namespace MIDENIA.Utilities
 				{
 					GC.EndNoGCRegion();
 				}
+			}
+
+			if (internalEnableLog)
+			{
+				Trace.WriteLine($"PPP\t{(long)elapsed.TotalMilliseconds}\t{message}");
 			}
 
 			return elapsed;
