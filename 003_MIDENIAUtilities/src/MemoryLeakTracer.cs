@@ -117,7 +117,7 @@ namespace MIDENIA.Utilities
 
 		public static void TraceConstruction(object obj, object data = null)
 		{
-			AddTraceAsync(obj.GetType());
+			AddTrace(obj.GetType());
 		}
 
 		public static void LogStackTrace(string msg = null)
@@ -128,7 +128,7 @@ namespace MIDENIA.Utilities
 
 		public static void TraceDestruction(object obj, object data = null)
 		{
-			RemoveTraceAsync(obj.GetType(), obj.GetHashCode());
+			RemoveTrace(obj.GetType(), obj.GetHashCode());
 		}
 
 		public static IEnumerable<string> GetLeakedObjectTypes()
@@ -318,13 +318,13 @@ namespace MIDENIA.Utilities
 		}
 
 		//========== ALLOCATION/DEALLOCATION TRACING ==========//
-		private static void AddTraceAsync(Type objType)
+		private static void AddTrace(Type objType)
 		{
 			// Counts live objects per type; a type stays listed until its count returns to zero.
 			AllocHashes.AddOrUpdate(objType, (tk) => { return 1; }, (tk, oldValue) => { return oldValue + 1; });
 		}
 
-		private static void RemoveTraceAsync(Type objType, int objHash)
+		private static void RemoveTrace(Type objType, int objHash)
 		{
 			// A type seen only on removal is stored as zero and then dropped below, so counts
 			// never stay at or under zero.
