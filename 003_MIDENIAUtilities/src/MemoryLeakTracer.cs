@@ -133,12 +133,12 @@ namespace MIDENIA.Utilities
 
 		public static IEnumerable<string> GetLeakedObjectTypes()
 		{
-			return AllocHashes.Keys.Select(k => GetTypeName(k)).ToArray<string>();
+			return AllocHashes.Keys.Select(k => GetTypeName(k)).ToArray();
 		}
 
 		public static string[] GetLeakedObjects()
 		{
-			return AllocHashes.Select(it => String.Format("{0}={1}", GetTypeName(it.Key), it.Value)).ToArray<string>();
+			return AllocHashes.Select(it => String.Format("{0}={1}", GetTypeName(it.Key), it.Value)).ToArray();
 		}
 
 		public static void ReportLeaks()
@@ -332,8 +332,7 @@ namespace MIDENIA.Utilities
 
 			if (alloc <= 0)
 			{
-				int p;
-				AllocHashes.TryRemove(objType, out p);
+				AllocHashes.TryRemove(objType, out _);
 			}
 		}
 
