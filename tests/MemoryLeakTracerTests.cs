@@ -109,6 +109,9 @@ namespace MIDENIA.Tests
             Assert.Equal($"GGG\t{gcMilliseconds}", lines[2]);
             Assert.True(ran);
             Assert.True(elapsed >= TimeSpan.FromMilliseconds(15));
+
+            // Allocating past the no-GC size ends the region with a collection before the benchmark does.
+            Assert.True(MemoryLeakTracer.BenchmarkFunction(() => { for (var i = 0; i < 40; i++) GC.KeepAlive(new byte[1000000]); }, "large") >= TimeSpan.Zero);
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Runtime;
 using System.Text;
 using System.Threading;
 
@@ -21,6 +22,8 @@ namespace MIDENIA.Utilities
 
 		private static readonly Stopwatch Sw;
 
+		private static readonly Stopwatch CheckpointSw;
+
 		private static readonly Object LockObject;
 
 		private static readonly ConcurrentDictionary<Type, int> AllocHashes;
@@ -32,6 +35,8 @@ namespace MIDENIA.Utilities
 			Trace.WriteLine(string.Format("{0}{1}Level{2}Source{3}Message{4}Sequence{5}Mem", TracePrefix, Separator, Separator, Separator, Separator, Separator));
 
 			Sw = Stopwatch.StartNew();
+
+			CheckpointSw = Stopwatch.StartNew();
 
 			LockObject = new Object();
 
@@ -210,7 +215,9 @@ namespace MIDENIA.Utilities
 			}
 			finally
 			{
-				if (disableGC)
+				// No region is left to end when it failed to start, or when the action allocated past
+				// the size and a collection ended it early.
+				if (disableGC && GCSettings.LatencyMode == GCLatencyMode.NoGCRegion)
 				{
 					GC.EndNoGCRegion();
 				}
@@ -297,24 +304,24 @@ namespace MIDENIA.Utilities
 			
 			// After ResetCheckpoints stops the watch, the next checkpoint only restarts timing and
 			// prints "Start" instead of an interval.
-			if (!Sw.IsRunning)
+			if (!CheckpointSw.IsRunning)
 			{
-				Sw.Start();
+				CheckpointSw.Start();
 				Trace.WriteLine("PPP\tStart\t" + message);
 				return;
 			}
 
 			// Prints milliseconds since the previous checkpoint, then restarts, so each line is an
 			// interval rather than a running total.
-			Trace.WriteLine($"PPP\t{Sw.ElapsedMilliseconds}\t{message}");
-			Sw.Restart();
+			Trace.WriteLine($"PPP\t{CheckpointSw.ElapsedMilliseconds}\t{message}");
+			CheckpointSw.Restart();
 		}
 
 		public static void ResetCheckpoints()
 		{
-			// This watch is shared with TraceStart and TraceEnd, so resetting it also shifts their
-			// elapsed-time baseline.
-			Sw.Reset();
+			// Checkpoints have their own watch, so resetting it leaves TraceStart and TraceEnd's
+			// elapsed-time baseline alone.
+			CheckpointSw.Reset();
 		}
 
 		//========== ALLOCATION/DEALLOCATION TRACING ==========//
@@ -386,17 +393,18 @@ namespace MIDENIA.Utilities
 			{
 				case 1:
 					// Generic names carry a backtick and arity suffix, for example "Dictionary`2",
-					// which is cut before adding readable arguments.
-					retVal = retVal.Substring(0, retVal.IndexOf('`')) + "<" + GetTypeName(t.GenericTypeArguments[0]) + ">";
+					// which is cut before adding readable arguments; a type nested in a generic class
+					// shares its arguments but has no suffix.
+					retVal = retVal.Split('`')[0] + "<" + GetTypeName(t.GenericTypeArguments[0]) + ">";
 					break;
 				case 2:
-					retVal = retVal.Substring(0, retVal.IndexOf('`')) + "<" + GetTypeName(t.GenericTypeArguments[0]) + "," + GetTypeName(t.GenericTypeArguments[1]) + ">";
+					retVal = retVal.Split('`')[0] + "<" + GetTypeName(t.GenericTypeArguments[0]) + "," + GetTypeName(t.GenericTypeArguments[1]) + ">";
 					break;
 				case 0:
 					break;
 				default:
 					StringBuilder sb = new StringBuilder(64);
-					sb.Append(retVal.Substring(0, retVal.IndexOf('`')));
+					sb.Append(retVal.Split('`')[0]);
 					sb.Append("<");
 
 					// All arguments but the last get a trailing comma, so three arguments give
